@@ -1,7 +1,6 @@
 using Evralia.SIAVR;
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using static Evralia.FSE.ConsentHelper;
 
 namespace Evralia.FSE
 {

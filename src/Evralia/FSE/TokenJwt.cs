@@ -2,9 +2,7 @@ using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Cryptography.X509Certificates;
 using DAO.Millewin;
-using Eu.Dedalus.MilleCommons.Utility;
 using MilleFSE;
-using Utility;
 using X1V1Gateway;
 using JwtTokenEvralia = MilleFSE.JwtTokenEvralia;
 
@@ -51,7 +49,7 @@ namespace Evralia.FSE
                     ).Get();
             }
             else
-            if(!GenericUtils.IsValidJwt(Token))
+            if(!IsValidJwt(Token))
             {
                 Token = string.Empty;
                 // Clearing the token makes the recursive call take the fetch branch, so the
