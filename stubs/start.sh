@@ -5,12 +5,12 @@
 # It can run twice.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
+pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
 sql() { su postgres -c "psql -qtAc \"$1\""; }
 [ "$(sql "SELECT 1 FROM pg_roles WHERE rolname = 'evralia'")" = 1 ] || sql "CREATE ROLE evralia LOGIN PASSWORD 'evralia'"
 for db in evralia evralia_test; do
     [ "$(sql "SELECT 1 FROM pg_database WHERE datname = '$db'")" = 1 ] || su postgres -c "createdb -O evralia $db"
-    PGPASSWORD=evralia psql -q -h 127.0.0.1 -U evralia -d "$db" -f src/schema.sql -f stubs/schema.sql
+    PGPASSWORD=evralia PGOPTIONS="-c client_min_messages=warning" psql -q -h 127.0.0.1 -U evralia -d "$db" -f src/schema.sql -f stubs/schema.sql
 done
 
 mkdir -p run/cert/BZ
