@@ -33,8 +33,7 @@ namespace MilleBridge
     }
 
     /// <summary>
-    /// Writes to DebugLog/&lt;servizio&gt;_&lt;nome&gt;&lt;estensione&gt; under the working folder, or under
-    /// the folder of the "DebugLogFolder" setting.
+    /// Writes to DebugLog/&lt;servizio&gt;_&lt;nome&gt;&lt;estensione&gt; under the working folder.
     /// </summary>
     public class DebugLogManager
     {
@@ -52,7 +51,7 @@ namespace MilleBridge
 
         internal void Write(string tipo, string contenuto, string servizio, string nome, string estensione)
         {
-            var cartella = ConfigurationManager.AppSettings["DebugLogFolder"] ?? "DebugLog";
+            const string cartella = "DebugLog";
             lock (Lock)
             {
                 Directory.CreateDirectory(cartella);
