@@ -17,8 +17,8 @@ mkdir -p run/cert/BZ
 if [ ! -f run/cert/BZ/mdb-siavr_2024.pfx ]; then
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=evralia-client \
         -keyout run/cert/client.key -out run/cert/client.crt 2>/dev/null
-    # The password of the first is the setting client_certificate_password; the second is the one that
-    # the vaccination calls load with their own fixed password.
+    # The password of the first is the setting client_certificate_password; that of the second, which the
+    # vaccination calls load, is the setting EVRALIA_VacciniAVR_certificate_password.
     openssl pkcs12 -export -legacy -in run/cert/client.crt -inkey run/cert/client.key \
         -passout pass:evralia -out run/cert/BZ/client.pfx
     openssl pkcs12 -export -legacy -in run/cert/client.crt -inkey run/cert/client.key \

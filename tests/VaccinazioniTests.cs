@@ -139,6 +139,7 @@ namespace Evralia.Tests
             Sql("UPDATE vaccinazioni SET id_esterno = @p0 WHERE id = 'VAC001'", id);
             Assert.Equal(id, Invia(Evento(Vac001, Paz001, "047143010", "RT")));
             Assert.Equal("QDX", Registrata(Cf001, id).Element("CodiceSitoInoculazione").Value);
+            Assert.Equal("false", Registrata(Cf001, id).Element("ADomicilio").Value);
         }
 
         [Fact]
@@ -168,7 +169,9 @@ namespace Evralia.Tests
         public void CancellaVaccinazione_MaiInviataEVera()
         {
             Sql("UPDATE vaccinazioni SET id_esterno = NULL WHERE id = 'VAC002'");
-            Assert.True(_com.CancellaVaccinazione(Evento(Vac002, Paz003, "047143010", "LD"), "medico01", "segreta"));
+            // As a COM client calls it: through the exported interface.
+            IEvraliaCom com = _com;
+            Assert.True(com.CancellaVaccinazione(Evento(Vac002, Paz003, "047143010", "LD"), "medico01", "segreta"));
         }
 
         [Fact]

@@ -67,6 +67,7 @@ namespace Evralia.SIAVR
 
 		private Utility.DBConnectionParams _connectionParams = Utility.GenericUtils.GetParamsFromMillePs_dsn(Utility.GenericUtils.MilleDbCnnString());
 		private TokenJwt JWT;
+		private string _passwordCertificato = Convert.ToString(ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "EVRALIA_VacciniAVR_certificate_password", ""));
 		/// <summary>
 		/// Turns each pair of hex digits into one character, e.g. "4142" becomes "AB". The input
 		/// must have an even length, or Substring throws on the last digit. A null input throws on
@@ -97,6 +98,8 @@ namespace Evralia.SIAVR
 			conn.Open();
 			return conn;
 		}
+
+		private static readonly object Aggiornamento = new object();
 
 		/// <summary>
 		/// Returns null when no hash row exists yet.
@@ -139,6 +142,8 @@ namespace Evralia.SIAVR
 				// is empty, JObject.Parse throws, and the outer catch logs it.
 				string newMd5 = ComputeMd5(NormalizeJson(jsonData));
 
+				// One refresh at a time: a concurrent one waits, then finds the new hash.
+				lock (Aggiornamento)
 				using (DbConnection conn = CreateConnection(_connectionParams.ConnectionString()))
 				{
 
@@ -239,7 +244,7 @@ namespace Evralia.SIAVR
 		/// Rows from both the Mmg and Pls lists go into the same table under the same
 		/// tabella/attributo/regione. The commercial-name code fills both codice and valore, and
 		/// the association code goes into oid, which GetAssociazioneVaccinale later reads back. A
-		/// null Pls or Pls.Associazioni throws here.
+		/// missing Pls list adds no rows.
 		/// </summary>
 		private static void InsertNewData(DbConnection conn, string jsonData)
 		{
@@ -252,15 +257,15 @@ namespace Evralia.SIAVR
 			}
 
 			// Inserisci i PLS
-			foreach (var pls in data.Pls.Associazioni)
+			foreach (var pls in data.Pls?.Associazioni ?? new List<Associazione>())
 			{
 				InsertRow(conn, "tab_vac", "minsan", pls.CodiceNomeCommerciale, "041", pls.CodiceNomeCommerciale, pls.DescrizioneNomeCommerciale, pls.CodiceAssociazione);
 			}
 		}
 
 		/// <summary>
-		/// Each row is inserted on its own, and errors are swallowed. A failed row is skipped
-		/// silently while the rest still go in, and the hash is stored afterwards anyway.
+		/// Each row is inserted on its own. A failed row throws, so the hash is not stored and the
+		/// next run tries again.
 		/// </summary>
 		private static void InsertRow(DbConnection conn, string tabella, string attributo, string codice, string regione, string valore, string descrizione, string oid)
 		{
@@ -288,6 +293,7 @@ namespace Evralia.SIAVR
 			}
 			catch (Exception ex)
 			{
+				throw;
 			}
 
 		}
@@ -532,7 +538,7 @@ namespace Evralia.SIAVR
 
 				var jwt = JWT.Get();
 
-				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", "<certificate-password>");
+				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", _passwordCertificato);
 				var handler = new WebRequestHandler();
 				handler.ClientCertificates.Add(cert);
 
@@ -595,8 +601,8 @@ namespace Evralia.SIAVR
 		}
 		/// <summary>
 		/// Sends the fields a modification allows, keyed by the stored external id. Here ADomicilio
-		/// is a bool that is true when luogo_esecuzione is "1". On success it returns the same
-		/// external id it sent.
+		/// is a bool that is true when luogo_esecuzione is "2", as on insert. On success it returns
+		/// the same external id it sent.
 		/// </summary>
 		private String ModificaVaccinazione(string xml, string username, string password)
 		{
@@ -676,7 +682,7 @@ namespace Evralia.SIAVR
 				var body = new VaccinazioneModifica
 				{
 					IdAssociazione = vaccino.IdEsterno,
-					ADomicilio = luogo_esecuzione == "1",
+					ADomicilio = luogo_esecuzione == "2",
 					CodiceCondizioneRischio = rischio,
 					CodiceCondizioneSanitaria = sostanza_attiva,
 					CodiceFiscalePaziente = paziente.CodiceFiscale,
@@ -700,7 +706,7 @@ namespace Evralia.SIAVR
 
 				var jwt = JWT.Get();
 
-				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", "<certificate-password>");
+				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", _passwordCertificato);
 				var handler = new WebRequestHandler();
 				handler.ClientCertificates.Add(cert);
 
@@ -875,7 +881,7 @@ namespace Evralia.SIAVR
 
 			var jwt = JWT.Get();
 
-			var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", "<certificate-password>");
+			var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", _passwordCertificato);
 			var handler = new WebRequestHandler();
 			handler.ClientCertificates.Add(cert);
 
@@ -947,7 +953,7 @@ namespace Evralia.SIAVR
 
 				var jwt = JWT.Get();
 
-				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", "<certificate-password>");
+				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", _passwordCertificato);
 				var handler = new WebRequestHandler();
 				handler.ClientCertificates.Add(cert);
 
@@ -1025,7 +1031,7 @@ namespace Evralia.SIAVR
 				}
 
 				var jwt = JWT.Get();
-				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", "<certificate-password>");
+				var cert = new X509Certificate2("cert\\BZ\\mdb-siavr_2024.pfx", _passwordCertificato);
 				var handler = new WebRequestHandler();
 				handler.ClientCertificates.Add(cert);
 
@@ -1184,7 +1190,7 @@ namespace Evralia.SIAVR
 		/// Resolves the registry association code in two stages. First it reads the oid stored by
 		/// the list refresh for this product code. If that is empty, it falls back to matching the
 		/// product's alternative description against the 'farmaco' rows. Database errors in either
-		/// stage are swallowed, so the result is empty rather than an exception.
+		/// stage are thrown, not taken for a product with no association.
 		/// </summary>
 		private string GetAssociazioneVaccinale(string codiceAicFarmaco)
 		{
@@ -1221,7 +1227,7 @@ namespace Evralia.SIAVR
 			}
 			catch (Exception ex)
 			{
-
+				throw;
 			}
 
 			try
@@ -1260,7 +1266,7 @@ namespace Evralia.SIAVR
 			}
 			catch (Exception ex)
 			{
-
+				throw;
 			}
 
 			return oid;

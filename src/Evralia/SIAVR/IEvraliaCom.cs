@@ -8,7 +8,7 @@ namespace Evralia.SIAVR
     /// </summary>
     [System.Runtime.InteropServices.ComVisibleAttribute(true)]
     [System.Runtime.InteropServices.InterfaceTypeAttribute(System.Runtime.InteropServices.ComInterfaceType.InterfaceIsDual)]
-    internal interface IEvraliaCom
+    public interface IEvraliaCom
     {
         /// <summary>
         /// Verifica se il vaccino è inviabile tramite codice AIC
