@@ -116,15 +116,15 @@ namespace Evralia.Tests
         }
 
         /// <summary>
-        /// GET on the stand-in server, signed in as the demo account.
+        /// GET on the stand-in server (POST of corpo when given), signed in as the demo account.
         /// </summary>
-        public static JToken Leggi(string percorso)
+        public static JToken Leggi(string percorso, string corpo = null)
         {
             using (var web = new WebClient())
             {
                 var token = web.UploadString(Server + "/auth/token", "username=medico01&password=segreta");
                 web.Headers["Authorization"] = "Bearer " + token;
-                return JToken.Parse(web.DownloadString(Server + percorso));
+                return JToken.Parse(corpo == null ? web.DownloadString(Server + percorso) : web.UploadString(Server + percorso, corpo));
             }
         }
 

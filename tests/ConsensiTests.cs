@@ -29,8 +29,8 @@ namespace Evralia.Tests
             $"<setconsenso><id_mw_user>{idUser}</id_mw_user><cf_user>RSSMRA70A01A952X</cf_user><id_mw_patient>{idPaziente}</id_mw_patient>" +
             $"<cf_patient>{cfPaziente}</cf_patient><cf_tutor>{cfTutor}</cf_tutor><consult>{valore}</consult></setconsenso>";
 
-        private static JArray ConsensiRemoti(string cf) =>
-            (JArray)Leggi("/rest/consents?patientid=" + System.Uri.EscapeDataString(cf + "^^^&2.16.840.1.113883.2.9.4.3.2&ISO"))["consents"];
+        private static JArray ConsensiRemoti(string cf, string corpo = null) =>
+            (JArray)Leggi("/rest/consents?patientid=" + System.Uri.EscapeDataString(cf + "^^^&2.16.840.1.113883.2.9.4.3.2&ISO"), corpo)["consents"];
 
         private static object Locale(string codice) =>
             Sql("SELECT attivata FROM autorizzazioni WHERE tipo = 'BZ-INI_consult' AND codice = @p0", codice);
@@ -49,6 +49,12 @@ namespace Evralia.Tests
             host.Notification("EVRALIA_SET_CONSENSO", Imposta(Medico01, Paz003, Cf003, "", "1"), "");
             Assert.Equal("1", host.Notification("", Allinea(Medico01, Paz003, Cf003), ""));
             Assert.Equal("1", Locale("PAZ003"));
+
+            // On the same instance, a patient with no consents, then one with consents but no C2.
+            Assert.Equal("", host.Notification("", Allinea(Medico01, "50415A393939", "NSSNSS00A01A952A"), ""));
+            Assert.Null(Locale("PAZ999"));
+            ConsensiRemoti("NSSNSS00A01A952B", "{\"consents\":[{\"code\":\"C1\",\"action\":\"CREATE\",\"status\":\"active\"}]}");
+            Assert.Equal("", host.Notification("", Allinea(Medico01, "50415A393938", "NSSNSS00A01A952B"), ""));
         }
 
         [Fact]

@@ -25,9 +25,8 @@ namespace Evralia.FSE
     public class Consensi : IPdsNotification
     {
         /// <summary>
-        /// Holds the raw C2 status from the last successful search on this instance. It is not
-        /// cleared between calls, so a search that returns no consents leaves the previous value in
-        /// place.
+        /// Holds the raw C2 status from the last successful search on this instance, or null when
+        /// that search found no C2 consent.
         /// </summary>
         private string C2 { get; set; }
         /// <summary>
@@ -213,9 +212,10 @@ namespace Evralia.FSE
                 if (rest.Content.Contains("consents"))
                 {
                     var consensiJson = JsonConvert.DeserializeObject<ConsensiJson>(rest.Content);
+                    C2 = null;
                     if (consensiJson.consents.Count > 0)
                     {
-                        C2 = consensiJson.consents.Find(c => c.code == "C2").status;
+                        C2 = consensiJson.consents.Find(c => c.code == "C2")?.status;
                     }
 
                     return consensiJson; ;
@@ -269,11 +269,15 @@ namespace Evralia.FSE
                 restRequest.AddParameter("application/json", sendbody, ParameterType.RequestBody);
                 var rest = proxyClient.Execute(restRequest);
                 ManagerProxy.getInstance().DebugLogManager.LogResponse(rest.Content, "EVRALIA", "Consents_Post", ".xml");
-                // Only a response containing both "errors" and "CON5" is treated as a failure. Any
-                // other error body returns normally, and nothing is thrown.
+                // A response containing both "errors" and "CON5" is thrown with its body. Any other
+                // failed status is thrown with the status code first, so that callers find "401".
                 if (rest.Content.Contains("errors") && rest.Content.Contains("CON5"))
                 {
                     throw new Exception(rest.Content);
+                }
+                if (!rest.IsSuccessful)
+                {
+                    throw new Exception((int)rest.StatusCode + " " + rest.Content);
                 }
             }
             catch (Exception ex)
@@ -309,9 +313,10 @@ namespace Evralia.FSE
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
-                // If the search failed, everything below builds CREATE consents from scratch.
+                // With no consents found, everything below builds CREATE consents from scratch.
                 // Existing ones keep their id and are sent as UPDATE.
                 body = body ?? new ConsensiJson();
                 body.consents = body.consents ?? new List<Consent>();
