@@ -413,14 +413,14 @@ namespace Evralia.SIAVR
 				string base_url = Convert.ToString(ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "EVRALIA_VacciniAVR", ""));
 				XmlDocument xmlDoc = new XmlDocument();
 				xmlDoc.LoadXml(xml);
-				string sostanza_attiva = string.Empty;
+				string condizione_sanitaria = string.Empty;
 				string rischio = string.Empty;
 				// These nodes are read without ?., so a missing element throws
 				// NullReferenceException. Nodes read with ?. are optional.
 				var idPrescrizioneMw = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/id_prescrizione_mw").InnerText);
 				var id_paziente_mw = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/Elenco_pazienti/PAZIENTE/@id_paziente_mw").InnerText);
 				var idInoculatoreMw = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/id_inoculatore_mw").InnerText;
-				var pregressivo_covid = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/pregresso_covid")?.InnerText;
+				var pregresso_covid = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/pregresso_covid")?.InnerText;
 				var data_tampone_covid = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_tampone_covid")?.InnerText;
 				var lotto = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/lotto").InnerText;
 				var scadenza = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_scadenza_lotto").InnerText;
@@ -437,7 +437,7 @@ namespace Evralia.SIAVR
 				// "P12" becomes "12".
 				if (xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText != null)
 				{
-					sostanza_attiva = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
+					condizione_sanitaria = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
 				}
 				if (xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText != null)
 				{
@@ -445,24 +445,24 @@ namespace Evralia.SIAVR
 					rischio = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText.Replace("C", "");
 				}
 
-				string rMDTCO = null;
+				string dataPrimoTamponePositivo = null;
 
 				var vaccino = new VaccinoAdapter(_connectionParams).GetVaccinoByID(idPrescrizioneMw, id_paziente_mw);
 				var paziente = new PazienteAdapter(_connectionParams).GetPatientFromId(vaccino.IdPazienteMw.IdStr);
 				var vaccinatore = new UserAdapter(_connectionParams).GetUserFromId(new IdMwUser(idInoculatoreMw).IdStr);
 				// The parse result is ignored. A date that does not match "yyyy/MM/dd" leaves
 				// DateTime.MinValue, which is sent as "0001-01-01T00:00:00".
-				DateTime.TryParseExact(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_esecuzione").InnerText, "yyyy/MM/dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime data_tap);
+				DateTime.TryParseExact(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_esecuzione").InnerText, "yyyy/MM/dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime data_esecuzione);
 				DateTime.TryParseExact(scadenza, "yyyy/MM/dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime scadenzaModello);
 
 				// The positive-test date is sent only when pregresso_covid is "1", otherwise it
 				// stays null. It is parsed as "yyyy-MM-dd", unlike the "yyyy/MM/dd" used for the
 				// other dates.
-				if (pregressivo_covid == "1")
+				if (pregresso_covid == "1")
 				{
 
-					DateTime.TryParseExact(data_tampone_covid, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime covid_tapTest);
-					rMDTCO = covid_tapTest.ToString("yyyy-MM-dd'T'HH:mm:ss");
+					DateTime.TryParseExact(data_tampone_covid, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dataTampone);
+					dataPrimoTamponePositivo = dataTampone.ToString("yyyy-MM-dd'T'HH:mm:ss");
 
 				}
 
@@ -502,7 +502,7 @@ namespace Evralia.SIAVR
 					CodiceAic = cod_min,
 					CodiceAssociazione = associazioneVaccinale,
 					CodiceCondizioneRischio = rischio,
-					CodiceCondizioneSanitaria = sostanza_attiva,
+					CodiceCondizioneSanitaria = condizione_sanitaria,
 					CodiceFiscalePaziente = paziente.CodiceFiscale,
 					CodiceFiscaleVaccinatore = codiceFiscaleVaccinatore,
 					CodiceIstatComuneEffettuazione = comune_erogazione,
@@ -515,11 +515,11 @@ namespace Evralia.SIAVR
 					CodiceViaSomministrazione = ViaDiSomministrazione[via],
 					CognomeVaccinatore = vaccinatore.Cognome,
 
-					DataEffettuazione = data_tap.ToString("yyyy-MM-dd'T'HH:mm:ss"),
-					DataPrimoTamponePositivoCovid = rMDTCO,
+					DataEffettuazione = data_esecuzione.ToString("yyyy-MM-dd'T'HH:mm:ss"),
+					DataPrimoTamponePositivoCovid = dataPrimoTamponePositivo,
 					DataScadenzaLotto = scadenzaModello.ToString("yyyy-MM-dd'T'HH:mm:ss"),
 					Gravidanza = (gravidanza == "1").ToString(),
-					InfezionePregressaCovid = pregressivo_covid,
+					InfezionePregressaCovid = pregresso_covid,
 					NomeVaccinatore = vaccinatore.Nome,
 					TipoErogatore = "3",
 					TipoPagamento = fornito_dalla_asl == "1" ? "01" : "03",
@@ -617,12 +617,12 @@ namespace Evralia.SIAVR
 				string base_url = Convert.ToString(ManagerProxy.getInstance().PropertiesManager.getResourceForRegion("mw_gate", "EVRALIA_VacciniAVR", ""));
 				XmlDocument xmlDoc = new XmlDocument();
 				xmlDoc.LoadXml(xml);
-				string sostanza_attiva = string.Empty;
+				string condizione_sanitaria = string.Empty;
 				string rischio = string.Empty;
 				var idPrescrizioneMw = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/id_prescrizione_mw").InnerText);
 				var id_paziente_mw = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/Elenco_pazienti/PAZIENTE/@id_paziente_mw").InnerText);
 				var idInoculatoreMw = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/id_inoculatore_mw").InnerText;
-				var pregressivo_covid = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/pregresso_covid")?.InnerText;
+				var pregresso_covid = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/pregresso_covid")?.InnerText;
 				var data_tampone_covid = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_tampone_covid")?.InnerText;
 				var lotto = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/lotto").InnerText;
 				var scadenza = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_scadenza_lotto").InnerText;
@@ -637,7 +637,7 @@ namespace Evralia.SIAVR
 
 				if (xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText != null)
 				{
-					sostanza_attiva = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
+					condizione_sanitaria = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_sani_reg")?.InnerText.Replace("P", "");
 				}
 				if (xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText != null)
 				{
@@ -645,19 +645,19 @@ namespace Evralia.SIAVR
 					rischio = xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/codice_mw_categoria_rischio_vaccino_cond_reg")?.InnerText.Replace("C", "");
 				}
 
-				string rMDTCO = null;
+				string dataPrimoTamponePositivo = null;
 
 				var vaccino = new VaccinoAdapter(_connectionParams).GetVaccinoByID(idPrescrizioneMw, id_paziente_mw);
 				var paziente = new PazienteAdapter(_connectionParams).GetPatientFromId(vaccino.IdPazienteMw.IdStr);
 				var vaccinatore = new UserAdapter(_connectionParams).GetUserFromId(new IdMwUser(idInoculatoreMw).IdStr);
-				DateTime.TryParseExact(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_esecuzione").InnerText, "yyyy/MM/dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime data_tap);
+				DateTime.TryParseExact(xmlDoc.SelectSingleNode("/Evento/ELENCO_PARAMETRI/data_esecuzione").InnerText, "yyyy/MM/dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime data_esecuzione);
 				DateTime.TryParseExact(scadenza, "yyyy/MM/dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime scadenzaModello);
 
-				if (pregressivo_covid == "1")
+				if (pregresso_covid == "1")
 				{
 
-					DateTime.TryParseExact(data_tampone_covid, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime covid_tapTest);
-					rMDTCO = covid_tapTest.ToString("yyyy-MM-dd'T'HH:mm:ss");
+					DateTime.TryParseExact(data_tampone_covid, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dataTampone);
+					dataPrimoTamponePositivo = dataTampone.ToString("yyyy-MM-dd'T'HH:mm:ss");
 
 				}
 
@@ -684,17 +684,17 @@ namespace Evralia.SIAVR
 					IdAssociazione = vaccino.IdEsterno,
 					ADomicilio = luogo_esecuzione == "2",
 					CodiceCondizioneRischio = rischio,
-					CodiceCondizioneSanitaria = sostanza_attiva,
+					CodiceCondizioneSanitaria = condizione_sanitaria,
 					CodiceFiscalePaziente = paziente.CodiceFiscale,
 					CodiceLotto = lotto,
 					CodiceNomeCommerciale = nomeCommerciale,
 					CodiceSitoInoculazione = SitoDiInoculo[sito],
 					CodiceUnitaErogatrice = codiceFiscaleUnitaErogatrice,
 					CodiceViaSomministrazione = ViaDiSomministrazione[via],
-					DataPrimoTamponePositivoCovid = rMDTCO,
+					DataPrimoTamponePositivoCovid = dataPrimoTamponePositivo,
 					DataScadenzaLotto = scadenzaModello.ToString("yyyy-MM-dd'T'HH:mm:ss"),
 					Gravidanza = gravidanza == "1",
-					InfezionePregressaCovid = pregressivo_covid,
+					InfezionePregressaCovid = pregresso_covid,
 
 				};
 				var url = string.IsNullOrEmpty(base_url) ? "https://api-vaccinazioni.example/" : base_url;
@@ -830,7 +830,7 @@ namespace Evralia.SIAVR
 				var id_paziente_mw = ConvertHexToString(xmlDoc.SelectSingleNode("/Evento/Elenco_pazienti/PAZIENTE/@id_paziente_mw").InnerText);
 				var vaccino = new VaccinoAdapter(_connectionParams).GetVaccinoByID(idPrescrizioneMw, id_paziente_mw);
 				var paziente = new PazienteAdapter(_connectionParams).GetPatientFromId(vaccino.IdPazienteMw.IdStr);
-				var vaccinatore = new UserAdapter(_connectionParams).GetUserFromId(vaccino.IdMedicoResponsabile.IdStr);
+				var medicoResponsabile = new UserAdapter(_connectionParams).GetUserFromId(vaccino.IdMedicoResponsabile.IdStr);
 
 				string idEsterno = null;
 				string cfPaziente = null;
@@ -850,7 +850,7 @@ namespace Evralia.SIAVR
 
 
 				if (string.IsNullOrEmpty(unitaErogatrice))
-					unitaErogatrice = vaccinatore.CodiceFiscale;
+					unitaErogatrice = medicoResponsabile.CodiceFiscale;
 
 				return CancellaVaccinazioneCore(username, password, idEsterno, cfPaziente, unitaErogatrice);
 			}
@@ -1099,9 +1099,9 @@ namespace Evralia.SIAVR
 		public string GetVaccineExt(Beans.Vaccino vac)
 		{
 			//CACHE
-			using (MilleDbStorage storageProtocolli = new MilleDbStorage(_connectionParams))
+			using (MilleDbStorage storageCache = new MilleDbStorage(_connectionParams))
 			{
-				DbProviderFactory _providerFactory = storageProtocolli.ProviderFactory;
+				DbProviderFactory _providerFactory = storageCache.ProviderFactory;
 				using (DbConnection cnn = CreateConnection(_providerFactory, _connectionParams))
 				{
 					using (DbCommand cmd = cnn.CreateCommand())
@@ -1145,13 +1145,13 @@ namespace Evralia.SIAVR
 			using (MilleDbStorage millestorageFarmaco = new MilleDbStorage(_connectionParams))
 			{
 				DbProviderFactory _providerFactory = millestorageFarmaco.ProviderFactory;
-				using (DbConnection cnnpazienti = this.CreateConnection(_providerFactory, _connectionParams))
+				using (DbConnection cnnFarmaco = this.CreateConnection(_providerFactory, _connectionParams))
 				{
-					if (cnnpazienti.State != ConnectionState.Open)
+					if (cnnFarmaco.State != ConnectionState.Open)
 					{
-						cnnpazienti.Open();
+						cnnFarmaco.Open();
 					}
-					using (DbCommand dbcommand = cnnpazienti.CreateCommand())
+					using (DbCommand dbcommand = cnnFarmaco.CreateCommand())
 					{
 						dbcommand.CommandText = "SELECT valore from tbl_attributi where tabella = 'categoria_rischio' and attributo = 'cod_reg' and regione ='041' and codice = @codice";
 						dbcommand.Parameters.Add(CreateParameter(dbcommand, "codice", mwCodiceVaccino + "_" + mwCategoriaRischio));
@@ -1202,13 +1202,13 @@ namespace Evralia.SIAVR
 				using (MilleDbStorage millestorageFarmaco = new MilleDbStorage(_connectionParams))
 				{
 					DbProviderFactory _providerFactory = millestorageFarmaco.ProviderFactory;
-					using (DbConnection cnnpazienti = this.CreateConnection(_providerFactory, _connectionParams))
+					using (DbConnection cnnFarmaco = this.CreateConnection(_providerFactory, _connectionParams))
 					{
-						if (cnnpazienti.State != ConnectionState.Open)
+						if (cnnFarmaco.State != ConnectionState.Open)
 						{
-							cnnpazienti.Open();
+							cnnFarmaco.Open();
 						}
-						using (DbCommand dbcommand = cnnpazienti.CreateCommand())
+						using (DbCommand dbcommand = cnnFarmaco.CreateCommand())
 						{
 							dbcommand.CommandText = "SELECT oid FROM tbl_attributi WHERE tabella = 'tab_vac' AND attributo = 'minsan' AND regione = '041'  AND codice = @codice";
 							dbcommand.Parameters.Add(CreateParameter(dbcommand, "codice", codiceAicFarmaco));
@@ -1239,13 +1239,13 @@ namespace Evralia.SIAVR
 					using (MilleDbStorage millestorageFarmaco = new MilleDbStorage(_connectionParams))
 					{
 						DbProviderFactory _providerFactory = millestorageFarmaco.ProviderFactory;
-						using (DbConnection cnnpazienti = this.CreateConnection(_providerFactory, _connectionParams))
+						using (DbConnection cnnFarmaco = this.CreateConnection(_providerFactory, _connectionParams))
 						{
-							if (cnnpazienti.State != ConnectionState.Open)
+							if (cnnFarmaco.State != ConnectionState.Open)
 							{
-								cnnpazienti.Open();
+								cnnFarmaco.Open();
 							}
-							using (DbCommand dbcommand = cnnpazienti.CreateCommand())
+							using (DbCommand dbcommand = cnnFarmaco.CreateCommand())
 							{
 								dbcommand.CommandText = "SELECT t.codice FROM mn_v_prodotti f join tbl_attributi t ON t.tabella = 'tab_vac' AND t.attributo = 'farmaco' AND t.regione = '041' AND f.descr_alter = t.valore WHERE f.codice_prodotto = @codice";
 								dbcommand.Parameters.Add(CreateParameter(dbcommand, "codice", codiceAicFarmaco));
@@ -1285,13 +1285,13 @@ namespace Evralia.SIAVR
 				using (MilleDbStorage millestorageFarmaco = new MilleDbStorage(_connectionParams))
 				{
 					DbProviderFactory _providerFactory = millestorageFarmaco.ProviderFactory;
-					using (DbConnection cnnpazienti = this.CreateConnection(_providerFactory, _connectionParams))
+					using (DbConnection cnnFarmaco = this.CreateConnection(_providerFactory, _connectionParams))
 					{
-						if (cnnpazienti.State != ConnectionState.Open)
+						if (cnnFarmaco.State != ConnectionState.Open)
 						{
-							cnnpazienti.Open();
+							cnnFarmaco.Open();
 						}
-						using (DbCommand dbcommand = cnnpazienti.CreateCommand())
+						using (DbCommand dbcommand = cnnFarmaco.CreateCommand())
 						{
 							dbcommand.CommandText = "SELECT valore FROM tbl_attributi WHERE tabella = 'tab_vac' AND attributo = 'minsan' AND regione = '041' AND codice = @codice";
 							dbcommand.Parameters.Add(CreateParameter(dbcommand, "codice", codiceAicFarmaco));
