@@ -269,31 +269,24 @@ namespace Evralia.SIAVR
 		/// </summary>
 		private static void InsertRow(DbConnection conn, string tabella, string attributo, string codice, string regione, string valore, string descrizione, string oid)
 		{
-			try
-			{
-				string query = @"
+			string query = @"
             INSERT INTO tbl_attributi (tabella, attributo, codice, regione, valore, descrizione, oid, data_upd, time_last) 
             VALUES (@tabella, @attributo, @codice, @regione, @valore, @descrizione, @oid, NOW(), NOW())";
 
-				using (var cmd = conn.CreateCommand())
-				{
-					cmd.CommandText = query;
-					cmd.Parameters.AddRange(new[]
-					{
-				CreateParameter(cmd, "tabella", tabella),
-				CreateParameter(cmd, "attributo", attributo),
-				CreateParameter(cmd, "codice", codice),
-				CreateParameter(cmd, "regione", regione),
-				CreateParameter(cmd, "valore", valore),
-				CreateParameter(cmd, "descrizione", descrizione),
-				CreateParameter(cmd, "oid", oid)
-			});
-					cmd.ExecuteNonQuery();
-				}
-			}
-			catch (Exception ex)
+			using (var cmd = conn.CreateCommand())
 			{
-				throw;
+				cmd.CommandText = query;
+				cmd.Parameters.AddRange(new[]
+				{
+			CreateParameter(cmd, "tabella", tabella),
+			CreateParameter(cmd, "attributo", attributo),
+			CreateParameter(cmd, "codice", codice),
+			CreateParameter(cmd, "regione", regione),
+			CreateParameter(cmd, "valore", valore),
+			CreateParameter(cmd, "descrizione", descrizione),
+			CreateParameter(cmd, "oid", oid)
+		});
+				cmd.ExecuteNonQuery();
 			}
 
 		}
@@ -1196,8 +1189,34 @@ namespace Evralia.SIAVR
 		{
 
 			string oid = string.Empty;
-			try
+			using (MilleDbStorage millestorageFarmaco = new MilleDbStorage(_connectionParams))
 			{
+				DbProviderFactory _providerFactory = millestorageFarmaco.ProviderFactory;
+				using (DbConnection cnnFarmaco = this.CreateConnection(_providerFactory, _connectionParams))
+				{
+					if (cnnFarmaco.State != ConnectionState.Open)
+					{
+						cnnFarmaco.Open();
+					}
+					using (DbCommand dbcommand = cnnFarmaco.CreateCommand())
+					{
+						dbcommand.CommandText = "SELECT oid FROM tbl_attributi WHERE tabella = 'tab_vac' AND attributo = 'minsan' AND regione = '041'  AND codice = @codice";
+						dbcommand.Parameters.Add(CreateParameter(dbcommand, "codice", codiceAicFarmaco));
+
+						using (DbDataReader dbReader = dbcommand.ExecuteReader())
+						{
+							while (dbReader.Read())
+							{
+								oid = dbReader[0].ToString();
+							}
+						}
+					}
+				}
+			}
+
+			if (string.IsNullOrEmpty(oid))
+			{
+
 
 				using (MilleDbStorage millestorageFarmaco = new MilleDbStorage(_connectionParams))
 				{
@@ -1210,7 +1229,7 @@ namespace Evralia.SIAVR
 						}
 						using (DbCommand dbcommand = cnnFarmaco.CreateCommand())
 						{
-							dbcommand.CommandText = "SELECT oid FROM tbl_attributi WHERE tabella = 'tab_vac' AND attributo = 'minsan' AND regione = '041'  AND codice = @codice";
+							dbcommand.CommandText = "SELECT t.codice FROM mn_v_prodotti f join tbl_attributi t ON t.tabella = 'tab_vac' AND t.attributo = 'farmaco' AND t.regione = '041' AND f.descr_alter = t.valore WHERE f.codice_prodotto = @codice";
 							dbcommand.Parameters.Add(CreateParameter(dbcommand, "codice", codiceAicFarmaco));
 
 							using (DbDataReader dbReader = dbcommand.ExecuteReader())
@@ -1224,49 +1243,7 @@ namespace Evralia.SIAVR
 					}
 				}
 
-			}
-			catch (Exception ex)
-			{
-				throw;
-			}
 
-			try
-			{
-				if (string.IsNullOrEmpty(oid))
-				{
-
-
-					using (MilleDbStorage millestorageFarmaco = new MilleDbStorage(_connectionParams))
-					{
-						DbProviderFactory _providerFactory = millestorageFarmaco.ProviderFactory;
-						using (DbConnection cnnFarmaco = this.CreateConnection(_providerFactory, _connectionParams))
-						{
-							if (cnnFarmaco.State != ConnectionState.Open)
-							{
-								cnnFarmaco.Open();
-							}
-							using (DbCommand dbcommand = cnnFarmaco.CreateCommand())
-							{
-								dbcommand.CommandText = "SELECT t.codice FROM mn_v_prodotti f join tbl_attributi t ON t.tabella = 'tab_vac' AND t.attributo = 'farmaco' AND t.regione = '041' AND f.descr_alter = t.valore WHERE f.codice_prodotto = @codice";
-								dbcommand.Parameters.Add(CreateParameter(dbcommand, "codice", codiceAicFarmaco));
-
-								using (DbDataReader dbReader = dbcommand.ExecuteReader())
-								{
-									while (dbReader.Read())
-									{
-										oid = dbReader[0].ToString();
-									}
-								}
-							}
-						}
-					}
-
-
-				}
-			}
-			catch (Exception ex)
-			{
-				throw;
 			}
 
 			return oid;
