@@ -123,11 +123,11 @@ namespace Evralia.FSE
 
             Dictionary<string, string> consensi_db = new Dictionary<string, string>();
             GetConsensiDB(idMwPatient, consensi_db);
-            var result2 = consensi_db.DefaultIfEmpty((new KeyValuePair<string, string>("BZ-INI_consult", ""))).FirstOrDefault(c => c.Key == "BZ-INI_consult").Value;
+            var consensoLocale = consensi_db.DefaultIfEmpty((new KeyValuePair<string, string>("BZ-INI_consult", ""))).FirstOrDefault(c => c.Key == "BZ-INI_consult").Value;
 
             // The local row is written only when the transcoded value differs from what is stored.
             // That includes the case where the remote status is unknown and transcodes to "".
-            if (c2 != "X" && c2 != result2)
+            if (c2 != "X" && c2 != consensoLocale)
                 SetConsensoDB(idMwPatient, idMwUser, "BZ-INI_consult", c2);
 
             return c2;
@@ -177,7 +177,7 @@ namespace Evralia.FSE
             //connessione al web service
             try
             {
-                var endPointUrl = (string)X1V1GatewayUtils.GetEndpointByParametroChiamataAsl("EVRALIA", "041", "EVRALIA_V2_BASE");
+                var endPointUrl = X1V1GatewayUtils.GetEndpointByParametroChiamataAsl("EVRALIA", "041", "EVRALIA_V2_BASE");
                 if (string.IsNullOrEmpty(endPointUrl))
                 {
                     endPointUrl = "https://demo-consents.example";
@@ -218,7 +218,7 @@ namespace Evralia.FSE
                         C2 = consensiJson.consents.Find(c => c.code == "C2")?.status;
                     }
 
-                    return consensiJson; ;
+                    return consensiJson;
                 }
                 else
                 {
@@ -240,7 +240,7 @@ namespace Evralia.FSE
             //connessione al web service
             try
             {
-                var endPointUrl = (string)X1V1GatewayUtils.GetEndpointByParametroChiamataAsl("EVRALIA", "041", "EVRALIA_V2_BASE");
+                var endPointUrl = X1V1GatewayUtils.GetEndpointByParametroChiamataAsl("EVRALIA", "041", "EVRALIA_V2_BASE");
                 if (string.IsNullOrEmpty(endPointUrl))
                 {
                     endPointUrl = "https://demo-consents.example";
@@ -306,15 +306,7 @@ namespace Evralia.FSE
                 string password = credenziali.Password;
                 string username = credenziali.Username;
 
-                ConsensiJson body = null;
-                try
-                {
-                    body = RicercaConsensi(cfPatient, cfUser, username, password);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                ConsensiJson body = RicercaConsensi(cfPatient, cfUser, username, password);
 
                 // With no consents found, everything below builds CREATE consents from scratch.
                 // Existing ones keep their id and are sent as UPDATE.
@@ -562,7 +554,7 @@ namespace Evralia.FSE
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             try
             {
-                var endPointUrl = (string)X1V1GatewayUtils.GetEndpointByParametroChiamataAsl("EVRALIA", "041", "EVRALIA_V2_BASE");
+                var endPointUrl = X1V1GatewayUtils.GetEndpointByParametroChiamataAsl("EVRALIA", "041", "EVRALIA_V2_BASE");
                 if (string.IsNullOrEmpty(endPointUrl))
                 {
                     endPointUrl = "https://demo-consents.example";
@@ -596,21 +588,21 @@ namespace Evralia.FSE
 
                     if (!Directory.Exists("Integrazione_FSEINI"))
                         Directory.CreateDirectory("Integrazione_FSEINI");
-                    string informativaQuestura = "Integrazione_FSEINI/FSE - Informativa_consenso.pdf";
+                    string informativaConsenso = "Integrazione_FSEINI/FSE - Informativa_consenso.pdf";
                     string moduloConsenso = "Integrazione_FSEINI/FSE - Modulo_consenso.pdf";
 
                     var informativaIdOld = GetFromUserOpzioni("fseini_id", idMwuser, _connectionParams);
 
                     // The PDFs are rewritten when either file is missing or the disclosure id
                     // changed. They are written in a folder relative to the working directory.
-                    if (!File.Exists(informativaQuestura) || !File.Exists(moduloConsenso) || informativaIdOld != resultJson.DisclosureId)
+                    if (!File.Exists(informativaConsenso) || !File.Exists(moduloConsenso) || informativaIdOld != resultJson.DisclosureId)
                     {
                         // File.Delete does not throw for a missing file, so this is safe even when
                         // only one PDF exists.
-                        File.Delete(informativaQuestura);
+                        File.Delete(informativaConsenso);
                         File.Delete(moduloConsenso);
 
-                        File.WriteAllBytes(informativaQuestura, Convert.FromBase64String(informativa.value));
+                        File.WriteAllBytes(informativaConsenso, Convert.FromBase64String(informativa.value));
                         File.WriteAllBytes(moduloConsenso, Convert.FromBase64String(module.value));
                     }
 
@@ -723,7 +715,6 @@ namespace Evralia.FSE
         {
             using (MilleDbStorage mdbcon = new MilleDbStorage(_connectionParams))
             {
-                var t = mdbcon.ProviderFactory;
                 using (DbConnection con = CreateConnection(_connectionParams.ConnectionString()))
                 {
                     con.Open();
