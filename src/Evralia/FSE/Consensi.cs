@@ -144,7 +144,7 @@ namespace Evralia.FSE
             GetInformativaCore(username, password, idMwUser);
         }
 
-        private X509Certificate2 SetClientCertificate()
+        private X509Certificate2 GetClientCertificate()
         {
             var cert = (string)X1V1GatewayUtils.GetX1V1Resource("mw_gate", "client_certificate", "EVRALIA", "");
             if (string.IsNullOrEmpty(cert))
@@ -191,7 +191,7 @@ namespace Evralia.FSE
                 var token = JWT.Get();
 
                 WebRequestHandler clientHandler = new WebRequestHandler();
-                clientHandler.ClientCertificates.Add(SetClientCertificate());
+                clientHandler.ClientCertificates.Add(GetClientCertificate());
 
                 var proxyClient = new RestClient(new HttpClient(clientHandler) { BaseAddress = new Uri(endPointUrl + "/rest/consents") },
                 new RestClientOptions { Authenticator = new RestSharp.Authenticators.JwtAuthenticator(token) }, false);
@@ -253,7 +253,7 @@ namespace Evralia.FSE
                 var token = JWT.Get();
 
                 WebRequestHandler clientHandler = new WebRequestHandler();
-                clientHandler.ClientCertificates.Add(SetClientCertificate());
+                clientHandler.ClientCertificates.Add(GetClientCertificate());
 
                 var proxyClient = new RestClient(new HttpClient(clientHandler) { BaseAddress = new Uri(endPointUrl + "/rest/consents") },
                 new RestClientOptions { Authenticator = new RestSharp.Authenticators.JwtAuthenticator(token) }, false);
@@ -567,7 +567,7 @@ namespace Evralia.FSE
                 var token = JWT.Get();
 
                 WebRequestHandler clientHandler = new WebRequestHandler();
-                clientHandler.ClientCertificates.Add(SetClientCertificate());
+                clientHandler.ClientCertificates.Add(GetClientCertificate());
 
                 var proxyClient = new RestClient(new HttpClient(clientHandler) { BaseAddress = new Uri(endPointUrl + "/rest/consents-informative/041%5Elast") },
                 new RestClientOptions { Authenticator = new RestSharp.Authenticators.JwtAuthenticator(token) }, false);

@@ -4,7 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using DAO.Millewin;
 using MilleFSE;
 using X1V1Gateway;
-using JwtTokenEvralia = MilleFSE.JwtTokenEvralia;
 
 namespace Evralia.FSE
 {
@@ -36,7 +35,7 @@ namespace Evralia.FSE
                     "EVRALIA",
                     "041",
                     "EVRALIA_V2_BASE");
-                var certificato = SetClientCertificate();
+                var certificato = GetClientCertificate();
                 var delegate_log_helper = DaoTools.GetLogHelper("MilleFSE", "EVRALIA");
 
                 Token = new JwtTokenEvralia(
@@ -62,7 +61,7 @@ namespace Evralia.FSE
         }
 
 
-        private X509Certificate2 SetClientCertificate()
+        private X509Certificate2 GetClientCertificate()
         {
             var certPath = (string)X1V1GatewayUtils.GetX1V1Resource("mw_gate", "client_certificate", "EVRALIA", "");
             // An empty or missing resource falls back to the default certificate file name.
