@@ -9,17 +9,17 @@ namespace VaccinationServices
     [ComVisible(true), InterfaceType(ComInterfaceType.InterfaceIsDual)]
     interface IVaccinationService
     {
-        bool IsVaccinoInviabile(string p0);
+        bool IsVaccinoInviabile(string codiceAicFarmaco);
         
-        string InvioVaccinazione(string p0, string p1, string p2);
+        string InvioVaccinazione(string xml, string username, string password);
 
-        bool CancellaVaccinazione(string p0, string p1, string p2);
+        bool CancellaVaccinazione(string xml, string username, string password);
 
         /// <summary>
         /// Credentials pass as plain strings on each call.
         /// </summary>
         string CertificatoVaccinale(string cfPaziente, string cfMedico, string username, string password);
 
-        string RecuperoDatiVaccinali(string p0, string p1, string p2, string p3);
+        string RecuperoDatiVaccinali(string cfPaziente, string cfMedico, string username, string password);
     }
 }
